@@ -271,11 +271,11 @@ namespace renranex
 
                 panel.AutoScrollMinSize = new Size(0, panelHeight);
 
-                // scroll to added control
+                // scroll to added control, on the UI thread that owns the panel
                 Task.Delay(300).ContinueWith(task =>
                 {
                     panel.ScrollControlIntoView(e.Control);
-                });
+                }, TaskScheduler.FromCurrentSynchronizationContext());
             };
             checkForm.Controls.Add(panel);
 

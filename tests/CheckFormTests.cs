@@ -122,41 +122,25 @@ namespace tests
             }
         }
 
-        [Fact]
-        public void SilentTerminalOnX30TRWarnsThenReinstallsTheDriver()
+        [Theory]
+        [InlineData(StandInPc.X30TR, "libusbK", "* X30TR cihazınızda", "X30TR Driver'ı Kuruldu")]
+        [InlineData(StandInPc._300TR, "FTDIBUS", "* 300TR cihazınızda", "300TR Driver'ı Kuruldu")]
+        public void SilentTerminalWarnsThenReinstallsTheDriver(string device, string service, string warning, string installed)
         {
-            using (StandInPc pc = new StandInPc(StandInPc.X30TR + " libusbK oem2.inf\n"))
+            using (StandInPc pc = new StandInPc(device + " " + service + " oem2.inf\n"))
             {
                 pc.Start();
                 pc.Click("Devam Et");
                 pc.WaitFor("Cihazdan yanıt alınamıyor.", 40);
                 pc.WaitFor("Uyarılar");
-                pc.WaitFor("* X30TR cihazınızda");
+                pc.WaitFor(warning);
 
                 pc.Click("Driver'ı Yeniden Kur");
                 pc.WaitFor("Cihazınızın kablosunu söküp tekrar takınız");
                 Assert.Equal("", pc.Read("devices").Trim());
 
-                pc.Write("devices", StandInPc.X30TR + "\n");
-                pc.WaitFor("X30TR Driver'ı Kuruldu");
-            }
-        }
-
-        [Fact]
-        public void Reinstalls300TRDriverThroughItsUninstaller()
-        {
-            using (StandInPc pc = new StandInPc(StandInPc._300TR + " FTDIBUS oem1.inf\n"))
-            {
-                pc.Start();
-                pc.Click("Devam Et");
-                pc.WaitFor("* 300TR cihazınızda", 40);
-
-                pc.Click("Driver'ı Yeniden Kur");
-                pc.WaitFor("Cihazınızın kablosunu söküp tekrar takınız");
-                Assert.Equal("", pc.Read("devices").Trim());
-
-                pc.Write("devices", StandInPc._300TR + "\n");
-                pc.WaitFor("300TR Driver'ı Kuruldu");
+                pc.Write("devices", device + "\n");
+                pc.WaitFor(installed);
             }
         }
 
