@@ -34,7 +34,8 @@ namespace tests
 
                 pc.Write("devices", StandInPc._300TR + " FTDIBUS oem1.inf\n");
                 pc.Click("Yeniden Başlat");
-                pc.WaitFor("300TR Driver'ı Kurulu");
+                pc.WaitFor("VC++ Redistributables Kuruldu");
+                Assert.Equal("300TR Driver'ı Kurulu", pc.WaitFor("300TR Driver'ı Kurul").Text);
             }
         }
 
@@ -50,8 +51,8 @@ namespace tests
             using (StandInPc pc = new StandInPc(StandInPc._300TR + " FTDIBUS oem4.inf\n"))
             {
                 pc.Start();
-                pc.WaitFor("300TR Driver'ı Kurulu");
-                Assert.Null(StandInPc.Find(pc.form, "300TR Driver'ı Kuruldu"));
+                pc.WaitFor("VC++ Redistributables Kuruldu");
+                Assert.Equal("300TR Driver'ı Kurulu", pc.WaitFor("300TR Driver'ı Kurul").Text);
                 Assert.Equal(StandInPc._300TR + " FTDIBUS oem4.inf\n", pc.Read("devices"));
             }
         }
