@@ -39,32 +39,28 @@ namespace tests
             }
         }
 
-        [Fact]
-        public void InstallsThe300TRDriverOnlyWhenMissing()
+        [Theory]
+        [InlineData(StandInPc._300TR, "FTDIBUS", "300TR Driver'ı Kuruldu")]
+        [InlineData(StandInPc.X30TR, "libusbK", "X30TR Driver'ı Kuruldu")]
+        public void InstallsAMissingDriver(string device, string service, string installed)
         {
-            using (StandInPc pc = new StandInPc(StandInPc._300TR + "\n"))
+            using (StandInPc pc = new StandInPc(device + "\n"))
             {
                 pc.Start();
-                pc.WaitFor("300TR Driver'ı Kuruldu");
-                Assert.Equal(StandInPc._300TR + " FTDIBUS oem1.inf\n", pc.Read("devices"));
+                pc.WaitFor(installed);
+                Assert.Equal(device + " " + service + " oem1.inf\n", pc.Read("devices"));
             }
+        }
+
+        [Fact]
+        public void LeavesABoundDriverAsItIs()
+        {
             using (StandInPc pc = new StandInPc(StandInPc._300TR + " FTDIBUS oem4.inf\n"))
             {
                 pc.Start();
                 pc.WaitFor("VC++ Redistributables Kuruldu");
                 Assert.Equal("300TR Driver'ı Kurulu", pc.WaitFor("300TR Driver'ı Kurul").Text);
                 Assert.Equal(StandInPc._300TR + " FTDIBUS oem4.inf\n", pc.Read("devices"));
-            }
-        }
-
-        [Fact]
-        public void InstallsAndRegistersTheX30TRDriver()
-        {
-            using (StandInPc pc = new StandInPc(StandInPc.X30TR + "\n"))
-            {
-                pc.Start();
-                pc.WaitFor("X30TR Driver'ı Kuruldu");
-                Assert.Equal(StandInPc.X30TR + " libusbK oem1.inf\n", pc.Read("devices"));
             }
         }
 
