@@ -748,9 +748,13 @@ namespace renranex
                 if (output.StartsWith(dllVersionPrefix))
                 {
                     string versionOutput = output.Substring(dllVersionPrefix.Length);
-                    versionLabel.Text += versionOutput;
-                    versionLabel.Padding = new Padding(24, 0, 0, 0);
-                    versionLabel.Height = 20;
+                    // lines arrive on the reader's thread; the label belongs to the UI thread
+                    Invoke((MethodInvoker)delegate
+                    {
+                        versionLabel.Text += versionOutput;
+                        versionLabel.Padding = new Padding(24, 0, 0, 0);
+                        versionLabel.Height = 20;
+                    });
                 }
 
             });
@@ -1107,12 +1111,13 @@ namespace renranex
                     while(device == Device.X30TR && try_count-- > 0)
                     {
                         await uninstallDriversX30TR();
-                        Thread.Sleep(500);
-                        device = SetupApiHelper.CheckConnectedDevice();
+                        await Task.Delay(500);
+                        device = await Task.Run(() => SetupApiHelper.CheckConnectedDevice());
                     }
 
-                    reinstallDriverLabel.status = LabelWithStatus.Status.OK;
-                    reinstallDriverLabel.text = "X30TR Driver'ı Kaldırıldı";
+                    bool removed = device != Device.X30TR;
+                    reinstallDriverLabel.status = removed ? LabelWithStatus.Status.OK : LabelWithStatus.Status.NOK;
+                    reinstallDriverLabel.text = removed ? "X30TR Driver'ı Kaldırıldı" : "X30TR Driver'ı Kaldırılamadı";
                 }
                 else if (device == Device._300TR)
                 {
@@ -1122,12 +1127,13 @@ namespace renranex
                     while (device == Device._300TR && try_count-- > 0)
                     {
                         await uninstallDrivers300TR();
-                        Thread.Sleep(500);
-                        device = SetupApiHelper.CheckConnectedDevice();
+                        await Task.Delay(500);
+                        device = await Task.Run(() => SetupApiHelper.CheckConnectedDevice());
                     }
 
-                    reinstallDriverLabel.status = LabelWithStatus.Status.OK;
-                    reinstallDriverLabel.text = "300TR Driver'ı Kaldırıldı";
+                    bool removed = device != Device._300TR;
+                    reinstallDriverLabel.status = removed ? LabelWithStatus.Status.OK : LabelWithStatus.Status.NOK;
+                    reinstallDriverLabel.text = removed ? "300TR Driver'ı Kaldırıldı" : "300TR Driver'ı Kaldırılamadı";
                 }
             }
         }

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using renranex;
 using Xunit;
@@ -95,6 +97,9 @@ namespace tests
             using (StandInPc pc = new StandInPc(devices, StandInPc.Terminal))
             {
                 pc.Start();
+                // panel2 is laid out only on the window's own thread, also when the wrapper writes
+                List<int> layoutThreads = new List<int>();
+                pc.WaitFor("Devam Et").Parent.Parent.Layout += delegate { layoutThreads.Add(Thread.CurrentThread.ManagedThreadId); };
                 pc.Click("Devam Et");
                 Stopwatch watch = Stopwatch.StartNew();
                 pc.WaitFor("Cihazdaki kısımlar ve ürünler başarıyla yüklendi.");
@@ -105,6 +110,7 @@ namespace tests
                 Assert.True(pc.WaitFor("İleri").Enabled);
                 Assert.True(watch.ElapsedMilliseconds < 15000, "the wrapper was not stopped at the last state");
                 Assert.False(StandInPc.WrapperRuns());
+                Assert.All(layoutThreads, id => Assert.Equal(Thread.CurrentThread.ManagedThreadId, id));
             }
         }
 
