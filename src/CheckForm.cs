@@ -501,15 +501,15 @@ namespace renranex
             else if (device == Device.X30TR)
             {
                 string labelText = "X30TR Driver Kurulumu Kontrol Ediliyor";
-                LabelWithStatus driverCheck300TRLabel = new LabelWithStatus(labelText);
-                panel2.Controls.Add(driverCheck300TRLabel);
+                LabelWithStatus driverCheckX30TRLabel = new LabelWithStatus(labelText);
+                panel2.Controls.Add(driverCheckX30TRLabel);
 
-                checkDriversX30TR(driverCheck300TRLabel);
+                checkDriversX30TR(driverCheckX30TRLabel);
 
-                if (driverCheck300TRLabel.status != LabelWithStatus.Status.OK)
+                if (driverCheckX30TRLabel.status != LabelWithStatus.Status.OK)
                 {
-                    driverCheck300TRLabel.status = LabelWithStatus.Status.Loading;
-                    driverCheck300TRLabel.text = "X30TR Driver'ı Kuruluyor, Lütfen Bekleyiniz";
+                    driverCheckX30TRLabel.status = LabelWithStatus.Status.Loading;
+                    driverCheckX30TRLabel.text = "X30TR Driver'ı Kuruluyor, Lütfen Bekleyiniz";
 
                     int exitCode = await installDriversX30TR();
                     // For the X30TR installer, 0 means installed. A failed registration turns it
@@ -517,14 +517,14 @@ namespace renranex
                     if (exitCode == 0)
                     {
                         shouldReboot = true;
-                        driverCheck300TRLabel.status = LabelWithStatus.Status.OK;
-                        driverCheck300TRLabel.text = "X30TR Driver'ı Kuruldu";
+                        driverCheckX30TRLabel.status = LabelWithStatus.Status.OK;
+                        driverCheckX30TRLabel.text = "X30TR Driver'ı Kuruldu";
                     }
                     else
                     {
                         driverInstallationFailed = true;
-                        driverCheck300TRLabel.status = LabelWithStatus.Status.NOK;
-                        driverCheck300TRLabel.text = "X30TR Driver Kurulumu Başarısız Oldu";
+                        driverCheckX30TRLabel.status = LabelWithStatus.Status.NOK;
+                        driverCheckX30TRLabel.text = "X30TR Driver Kurulumu Başarısız Oldu";
                     }
                 }
             }
