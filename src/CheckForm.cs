@@ -139,8 +139,7 @@ namespace renranex
                     {
                         // state is 1..6 here, which keeps the index inside suggestionLinks. That
                         // array has seven entries, and entry 0 is null.
-                        string suggestionLink = suggestionLinks[state];
-                        checkExeConsoleLabel.AddSuggestion(suggestionLink);
+                        checkExeConsoleLabel.AddSuggestion(suggestionLinks[state]);
                     }
 
                     panel3.Controls.Add(checkExeConsoleLabel);
@@ -468,8 +467,7 @@ namespace renranex
         {
             if (device == Device._300TR)
             {
-                string labelText = "300TR Driver Kurulumu Kontrol Ediliyor";
-                LabelWithStatus driverCheck300TRLabel = new LabelWithStatus(labelText);
+                LabelWithStatus driverCheck300TRLabel = new LabelWithStatus("300TR Driver Kurulumu Kontrol Ediliyor");
                 panel2.Controls.Add(driverCheck300TRLabel);
 
                 checkDrivers300TR(driverCheck300TRLabel);
@@ -500,8 +498,7 @@ namespace renranex
             }
             else if (device == Device.X30TR)
             {
-                string labelText = "X30TR Driver Kurulumu Kontrol Ediliyor";
-                LabelWithStatus driverCheckX30TRLabel = new LabelWithStatus(labelText);
+                LabelWithStatus driverCheckX30TRLabel = new LabelWithStatus("X30TR Driver Kurulumu Kontrol Ediliyor");
                 panel2.Controls.Add(driverCheckX30TRLabel);
 
                 checkDriversX30TR(driverCheckX30TRLabel);
@@ -532,8 +529,7 @@ namespace renranex
 
         private async Task runVCRedistChecks()
         {
-            string labelText = "VC++ Redistributables Kurulumu Yapılıyor, Lütfen Bekleyiniz";
-            LabelWithStatus vcRedistLabel = new LabelWithStatus(labelText);
+            LabelWithStatus vcRedistLabel = new LabelWithStatus("VC++ Redistributables Kurulumu Yapılıyor, Lütfen Bekleyiniz");
             panel2.Controls.Add(vcRedistLabel);
 
             // On 64-bit Windows both runtimes are installed. x86 is tried only if x64 succeeded.
@@ -737,7 +733,7 @@ namespace renranex
                         if (info != "OK")
                         {
                             fiscalInfo = info;
-                            ChangeState(7);
+                            ChangeState(maxState);
                         }
                     }
                 }
